@@ -250,3 +250,39 @@ public interface IWasteTreatmentRepository : IBaseRepository<WasteTreatment>
 
     Task DeleteWasteTreatment(int id, bool deleteRelations = false);
 }
+
+public interface IChangeLogRepository : IBaseRepository<ChangeLog>
+{
+}
+
+public interface IDisposalInstructionTargetGroupRepository : IBaseRepository<DisposalInstructionTargetGroup>
+{
+}
+
+public interface IMediaRepository : IBaseRepository<Media>
+{
+}
+
+public interface ISearchTermLogRepository : IBaseRepository<SearchTermLog>
+{
+}
+
+public interface ITargetGroupRepository : IBaseRepository<TargetGroup>
+{
+}
+
+public interface IWasteItemDisposalInstructionRepository : IBaseRepository<WasteItemDisposalInstruction>
+{
+}
+
+public interface IWasteItemSynonymRepository : IBaseRepository<WasteItemSynonym>
+{
+}
+
+public interface IWasteItemTargetGroupRepository : IBaseRepository<WasteItemTargetGroup>
+{
+}
+
+public interface IWasteItemTreatmentRepository : IBaseRepository<WasteItemTreatment>
+{
+}
