@@ -88,6 +88,7 @@ internal sealed class TdsSession
     {
         _client = client;
         _engine = engine;
+        _client.NoDelay = true;
         _stream = client.GetStream();
     }
 
