@@ -649,7 +649,7 @@ namespace Galrodex.RecyclingGuide.Data
             await cn.OpenAsync();
 
             // These two statements run without a transaction, so the parent can change while the
-            // Uri update fails. Only the moved nodes get new Uris here.
+            // Uri update fails. The moved nodes and the nodes in recreateUrisForIds get new Uris here.
             await cn.ExecuteAsync(@"
         UPDATE Node SET ParentNodeId = @ParentNodeId WHERE Id IN @NodeIds
         ", new { NodeIds = nodeIds, ParentNodeId = parentNodeId });
@@ -664,7 +664,7 @@ namespace Galrodex.RecyclingGuide.Data
 	        [Node] n
         WHERE
 	        n.Id IN @NodeIds
-    ", new { NodeIds = nodeIds });
+    ", new { NodeIds = nodeIds.Union(recreateUrisForIds).ToArray() });
         }
 
         /// <summary>

@@ -25,7 +25,17 @@ public sealed class DatabaseFixture : IDisposable
         _server = TdsServer.Start(0, _databasePath, Path.Combine(root.FullName, "db", "schema.sql"));
         ConnectionString = $"Server=127.0.0.1,{_server.Port};User ID=sa;Password=any;Encrypt=false";
         Repositories = new Repositories(ConnectionString, new AzureAdService(), reviewTimeIntervalDays: 30);
+
+        // SearchNodes counts the children of document type 2 as fractions, so the fresh database's
+        // first two types are made here.
+        Repositories.DocumentTypes.CreateAsync(new WasteDocumentType { Name = "Jäteryhmä" }).GetAwaiter().GetResult();
+        FractionType = Repositories.DocumentTypes.CreateAsync(new WasteDocumentType { Name = "Jae" }).GetAwaiter().GetResult();
     }
+
+    /// <summary>
+    /// The document type with id 2.
+    /// </summary>
+    public WasteDocumentType FractionType { get; }
 
     public string ConnectionString { get; }
 
