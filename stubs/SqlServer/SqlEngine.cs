@@ -130,7 +130,7 @@ public class SqlEngine
     /// </summary>
     private static string Translate(string sql, out string? assignTo)
     {
-        sql = Regex.Replace(sql, @"@@version", "'SQL Server stand-in on SQLite " + SqliteVersion + "'", RegexOptions.IgnoreCase);
+        sql = Regex.Replace(sql, @"@@version", VersionLiteral, RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bdbo\.", "", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\(\)", "last_insert_rowid()", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bint\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)\s+PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
@@ -156,7 +156,7 @@ public class SqlEngine
         return sql;
     }
 
-    private static string SqliteVersion => SQLitePCL.raw.sqlite3_libversion().utf8_to_string();
+    private static readonly string VersionLiteral = $"'SQL Server stand-in on SQLite {SQLitePCL.raw.sqlite3_libversion().utf8_to_string()}'";
 
     private static StatementResult Run(SqliteConnection db, string sql, Dictionary<string, object?> variables)
     {

@@ -103,7 +103,7 @@ internal sealed class TdsSession
                 {
                     PreLogin => PreLoginReply(),
                     Login7 => LoginReply(payload),
-                    SqlBatch => BatchReply(Encoding.Unicode.GetString(payload, SkipHeaders(payload), payload.Length - SkipHeaders(payload)), new(), false),
+                    SqlBatch => BatchReply(Encoding.Unicode.GetString(payload.AsSpan(SkipHeaders(payload))), new(), false),
                     Rpc => RpcReply(payload),
                     TransactionManager => TransactionReply(payload),
                     Attention => AttentionReply(),
