@@ -60,10 +60,10 @@ public class WasteSynonymTests
     public async Task SearchWasteSynonyms_TakesStarAsWildcard()
     {
         await _repositories.WasteSynonyms.CreateWasteSynonym(new WasteSynonymDto { Synonym = "sanomalehti", SaveDate = DateTime.UtcNow });
-        await _repositories.WasteSynonyms.CreateWasteSynonym(new WasteSynonymDto { Synonym = "aikakauslehti", SaveDate = DateTime.UtcNow });
+        await _repositories.WasteSynonyms.CreateWasteSynonym(new WasteSynonymDto { Synonym = "päivälehti", SaveDate = DateTime.UtcNow });
 
-        Assert.Equal(new[] { "sanomalehti" }, (await _repositories.WasteSynonyms.SearchWasteSynonyms("sanoma*")).Select(s => s.Synonym));
-        Assert.Equal(new[] { "aikakauslehti", "sanomalehti" }, (await _repositories.WasteSynonyms.SearchWasteSynonyms("*lehti")).Select(s => s.Synonym));
+        Assert.Equal(new[] { "päivälehti" }, (await _repositories.WasteSynonyms.SearchWasteSynonyms("PÄIVÄ*")).Select(s => s.Synonym));
+        Assert.Equal(new[] { "päivälehti", "sanomalehti" }, (await _repositories.WasteSynonyms.SearchWasteSynonyms("*lehti")).Select(s => s.Synonym));
         Assert.Empty(await _repositories.WasteSynonyms.SearchWasteSynonyms("sanoma"));
     }
 }

@@ -57,7 +57,7 @@ public class SqlEngine
     }
 
     /// <summary>
-    /// A new session's connection, with the collation, GetDate() and the schema's functions.
+    /// A new session's connection, with the collation, GetDate(), LIKE and the schema's functions.
     /// </summary>
     public SqliteConnection Open()
     {
@@ -72,6 +72,11 @@ public class SqlEngine
         var finnish = CultureInfo.GetCultureInfo("fi-FI").CompareInfo;
         db.CreateCollation(Collation, (x, y) => finnish.Compare(x, y, CompareOptions.IgnoreCase));
         db.CreateFunction("GetDate", () => DateTime.Now.ToString(DateFormat, CultureInfo.InvariantCulture), isDeterministic: false);
+        // X LIKE Y calls like(Y, X): "%" and "_" are wildcards, the case of every letter is ignored
+        // and accents are kept, as under the collation.
+        db.CreateFunction("like", (string? pattern, string? value) => pattern == null || value == null ? (bool?)null
+            : Regex.IsMatch(value, "^" + string.Concat(pattern.Select(c => c switch { '%' => ".*", '_' => ".", _ => Regex.Escape(c.ToString()) })) + "$",
+                RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant));
         foreach (var function in _functions)
         {
             // The body runs on the calling session's connection, so it sees that session's
