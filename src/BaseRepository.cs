@@ -93,16 +93,21 @@ namespace Galrodex.RecyclingGuide.Data
                 await cn.OpenAsync();
             }
 
-            // The row is read back by its generated key, so the returned object carries the key
-            // and any values set by the database.
-            var id = await cn.InsertAsync<T>(entity, transaction);
-            entity = await cn.GetAsync<T>(id, transaction);
-
-            // Only a connection opened in this method is disposed. A transaction's connection
-            // belongs to the caller and must stay open until commit or rollback.
-            if (transaction is null)
+            try
             {
-                await cn.DisposeAsync();
+                // The row is read back by its generated key, so the returned object carries the key
+                // and any values set by the database.
+                var id = await cn.InsertAsync<T>(entity, transaction);
+                entity = await cn.GetAsync<T>(id, transaction);
+            }
+            finally
+            {
+                // Only a connection opened in this method is disposed. A transaction's connection
+                // belongs to the caller and must stay open until commit or rollback.
+                if (transaction is null)
+                {
+                    await cn.DisposeAsync();
+                }
             }
 
             return entity;
@@ -135,13 +140,18 @@ namespace Galrodex.RecyclingGuide.Data
                 await cn.OpenAsync();
             }
 
-            // Dapper.Contrib deletes by entity, so the row is loaded first by its id.
-            var entity = await cn.GetAsync<T>(id, transaction);
-            await cn.DeleteAsync(entity, transaction);
-
-            if (transaction is null)
+            try
             {
-                await cn.DisposeAsync();
+                // Dapper.Contrib deletes by entity, so the row is loaded first by its id.
+                var entity = await cn.GetAsync<T>(id, transaction);
+                await cn.DeleteAsync(entity, transaction);
+            }
+            finally
+            {
+                if (transaction is null)
+                {
+                    await cn.DisposeAsync();
+                }
             }
         }
 
@@ -172,12 +182,17 @@ namespace Galrodex.RecyclingGuide.Data
                 await cn.OpenAsync();
             }
 
-            // The entity is returned as passed in and is not read again from the database.
-            await cn.UpdateAsync<T>(entity, transaction);
-
-            if (transaction is null)
+            try
             {
-                await cn.DisposeAsync();
+                // The entity is returned as passed in and is not read again from the database.
+                await cn.UpdateAsync<T>(entity, transaction);
+            }
+            finally
+            {
+                if (transaction is null)
+                {
+                    await cn.DisposeAsync();
+                }
             }
 
             return entity;

@@ -76,7 +76,9 @@ namespace Galrodex.RecyclingGuide.Data
             }
             catch
             {
-                await transaction.RollbackAsync();
+                // A committed transaction has no connection left and is not rolled back.
+                if (transaction.Connection != null)
+                    await transaction.RollbackAsync();
                 throw;
             }
         }
@@ -116,7 +118,9 @@ namespace Galrodex.RecyclingGuide.Data
             }
             catch
             {
-                await transaction.RollbackAsync();
+                // A committed transaction has no connection left and is not rolled back.
+                if (transaction.Connection != null)
+                    await transaction.RollbackAsync();
                 throw;
             }
         }
@@ -142,8 +146,8 @@ namespace Galrodex.RecyclingGuide.Data
         ", new { DisposalInstructionId = id }, transaction);
 
                 // Without deleteRelations, rows in WasteDocumentDisposalInstruction are left in
-                // place. Where the database enforces that reference, the final delete fails and
-                // the transaction is rolled back.
+                // place. Where the database enforces that reference, the final delete fails, the
+                // transaction is rolled back and the error reaches the caller.
                 if (deleteRelations)
                 {
                     await cn.ExecuteAsync(@"
@@ -159,6 +163,7 @@ namespace Galrodex.RecyclingGuide.Data
             catch
             {
                 await transaction.RollbackAsync();
+                throw;
             }
         }
 
@@ -177,13 +182,14 @@ namespace Galrodex.RecyclingGuide.Data
             // "lasi" matches only that exact name, while "lasi*" matches names starting with it.
             searchString = searchString.Replace("*", "%");
 
-            // The LEFT join keeps instructions that have no groups when no group filter is given.
+            // The LEFT join keeps instructions that have no groups when no group filter is given. It
+            // joins only the filtered group's link, so an instruction with several groups comes once.
             // Sorting uses Finnish_Swedish collation, so å, ä and ö come after z.
             const string sql = @"
             SELECT di.*
             FROM
                 DisposalInstruction di
-                LEFT OUTER JOIN DisposalInstructionTargetGroup ditg ON di.Id = ditg.DisposalInstructionId
+                LEFT OUTER JOIN DisposalInstructionTargetGroup ditg ON di.Id = ditg.DisposalInstructionId AND ditg.TargetGroupId = @TargetGroupId
             WHERE
                 (@TargetGroupId IS NULL OR ditg.TargetGroupId = @TargetGroupId)
                 AND di.DisposalInstructionName LIKE @SearchString

@@ -1,5 +1,6 @@
 using Dapper;
 using Microsoft.Extensions.Options;
+using Galrodex.RecyclingGuide.Contracts;
 using Galrodex.RecyclingGuide.Contracts.Constants;
 using Galrodex.RecyclingGuide.Contracts.Database;
 using Galrodex.RecyclingGuide.Contracts.Dto;
@@ -131,7 +132,7 @@ namespace Galrodex.RecyclingGuide.Data
                                                                                         .Where(x => x.Id > 0));
                                                         SetDocumentStates(nodeDto, g);
                                                         return nodeDto;
-                                                    }).Single();
+                                                    }).SingleOrDefault() ?? throw new RgException("Node not found", Errors.ErrEntityNotFoundWithId);
 
             // The document type is loaded again through its own repository here, unlike the list
             // methods, which build it from the joined row.

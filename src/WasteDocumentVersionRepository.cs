@@ -1,5 +1,6 @@
 using System.Linq;
 using Dapper;
+using Dapper.Contrib.Extensions;
 using Microsoft.Extensions.Options;
 using Galrodex.RecyclingGuide.Contracts.Constants;
 using Galrodex.RecyclingGuide.Contracts;
@@ -107,7 +108,7 @@ namespace Galrodex.RecyclingGuide.Data
                 doc.DisposalInstructions.AddRange(g.Select(x => x.DisposalInstruction).GroupBy(x => x?.Id).Select(x => new DisposalInstructionDto(x.First() ?? new DisposalInstruction())).Where(x => x.Id > 0));
 
                 return doc;
-            }).Single();
+            }).SingleOrDefault() ?? throw new RgException("Document version not found", Errors.ErrDocumentVersionNotFound);
 
             // The reviewer is optional, so the user lookup only runs when a name is present; the
             // saver is always looked up.
@@ -242,7 +243,9 @@ namespace Galrodex.RecyclingGuide.Data
             }
             catch
             {
-                await transaction.RollbackAsync();
+                // A committed transaction has no connection left and is not rolled back.
+                if (transaction.Connection != null)
+                    await transaction.RollbackAsync();
                 throw;
             }
         }
@@ -367,7 +370,9 @@ namespace Galrodex.RecyclingGuide.Data
             }
             catch
             {
-                await transaction.RollbackAsync();
+                // A committed transaction has no connection left and is not rolled back.
+                if (transaction.Connection != null)
+                    await transaction.RollbackAsync();
                 throw;
             }
         }
@@ -423,6 +428,9 @@ namespace Galrodex.RecyclingGuide.Data
                         NodeId = nodeId
                     }, transaction);
 
+                // Read again, since the copy above predates the update and would publish this
+                // version again when written back.
+                document = await cn.GetAsync<WasteDocumentVersion>(wasteDocumentVersionId, transaction);
                 document.ReviewedDate = DateTime.UtcNow;
                 document.ReviewDate = newReviewDate;
 

@@ -193,7 +193,9 @@ namespace Galrodex.RecyclingGuide.Data
             }
             catch
             {
-                await transaction.RollbackAsync();
+                // A committed transaction has no connection left and is not rolled back.
+                if (transaction.Connection != null)
+                    await transaction.RollbackAsync();
                 throw;
             }
         }
@@ -251,7 +253,9 @@ namespace Galrodex.RecyclingGuide.Data
             }
             catch
             {
-                await transaction.RollbackAsync();
+                // A committed transaction has no connection left and is not rolled back.
+                if (transaction.Connection != null)
+                    await transaction.RollbackAsync();
                 throw;
             }
         }
@@ -284,6 +288,7 @@ namespace Galrodex.RecyclingGuide.Data
             catch
             {
                 await transaction.RollbackAsync();
+                throw;
             }
 
         }
@@ -410,6 +415,7 @@ namespace Galrodex.RecyclingGuide.Data
             catch
             {
                 await transaction.RollbackAsync();
+                throw;
             }
         }
 

@@ -117,7 +117,9 @@ namespace Galrodex.RecyclingGuide.Data
                 }
                 catch
                 {
-                    await transaction.RollbackAsync();
+                    // A committed transaction has no connection left and is not rolled back.
+                    if (transaction.Connection != null)
+                        await transaction.RollbackAsync();
                     throw;
                 }
             }            
@@ -174,7 +176,9 @@ namespace Galrodex.RecyclingGuide.Data
                 }
                 catch
                 {
-                    await transaction.RollbackAsync();
+                    // A committed transaction has no connection left and is not rolled back.
+                    if (transaction.Connection != null)
+                        await transaction.RollbackAsync();
                     throw;
                 }
             }

@@ -1,3 +1,4 @@
+using System.Data.SqlClient;
 using Galrodex.RecyclingGuide.Contracts;
 using Galrodex.RecyclingGuide.Contracts.Database;
 using Galrodex.RecyclingGuide.Contracts.Dto;
@@ -44,11 +45,14 @@ public class DisposalInstructionTests
         var companies = await _fixture.TargetGroup("Yritykset");
         await repository.CreateDisposalInstruction(new DisposalInstructionDto { DisposalInstructionName = "Paristokeräys A", TargetGroups = { households } });
         await repository.CreateDisposalInstruction(new DisposalInstructionDto { DisposalInstructionName = "Paristokeräys B", TargetGroups = { companies } });
+        await repository.CreateDisposalInstruction(new DisposalInstructionDto { DisposalInstructionName = "Paristokeräys C", TargetGroups = { households, companies } });
 
         var forCompanies = await repository.SearchDisposalInstructions(companies.Id, "Paristo*");
         var exact = await repository.SearchDisposalInstructions(null, "Paristo");
+        var all = await repository.SearchDisposalInstructions(null, "Paristo*");
 
-        Assert.Equal(new[] { "Paristokeräys B" }, forCompanies.Select(d => d.DisposalInstructionName));
+        Assert.Equal(new[] { "Paristokeräys B", "Paristokeräys C" }, forCompanies.Select(d => d.DisposalInstructionName));
+        Assert.Equal(new[] { "Paristokeräys A", "Paristokeräys B", "Paristokeräys C" }, all.Select(d => d.DisposalInstructionName));
         Assert.Empty(exact);
     }
 
@@ -68,7 +72,7 @@ public class DisposalInstructionTests
             WasteDocumentVersionId = version!.Id, DisposalInstructionId = instruction.Id
         });
 
-        await repositories.DisposalInstructions.DeleteDisposalInstruction(instruction.Id);
+        await Assert.ThrowsAsync<SqlException>(() => repositories.DisposalInstructions.DeleteDisposalInstruction(instruction.Id));
         Assert.Equal(new[] { targetGroup.Id }, (await repositories.DisposalInstructions.GetDisposalInstruction(instruction.Id)).TargetGroups.Select(t => t.Id));
 
         await repositories.DisposalInstructions.DeleteDisposalInstruction(instruction.Id, deleteRelations: true);

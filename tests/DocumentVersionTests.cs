@@ -152,6 +152,7 @@ public class DocumentVersionTests
 
         Assert.Equal(nextReview, read.ReviewDate);
         Assert.NotNull(read.ReviewedDate);
+        Assert.Equal((false, null), (read.IsPublished, read.PublishDate));
     }
 
     [Fact]

@@ -114,6 +114,7 @@ public class WasteItemTests
 
         await _repositories.WasteItems.DeleteWasteItem(phone.Id);
         await Assert.ThrowsAsync<RgException>(() => _repositories.WasteItems.GetAsync(phone.Id));
+        await Assert.ThrowsAsync<ArgumentException>(() => _repositories.WasteItems.DeleteWasteItem(phone.Id));
         Assert.Empty(await _repositories.WasteItems.GetWasteItemsByNode(to.Id));
     }
 }

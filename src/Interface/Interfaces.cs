@@ -48,8 +48,8 @@ public interface IDisposalInstructionRepository : IBaseRepository<DisposalInstru
     Task<DisposalInstructionDto> UpdateDisposalInstruction(DisposalInstructionDto disposalInstruction);
 
     /// <summary>
-    /// deleteRelations defaults to false, so links to target groups and document versions are left
-    /// in place unless the caller asks for them to go.
+    /// deleteRelations defaults to false, so links to document versions are left in place unless the
+    /// caller asks for them to go, and the delete then fails where any remain.
     /// </summary>
     Task DeleteDisposalInstruction(int id, bool deleteRelations = false);
 

@@ -6,7 +6,7 @@ public static class DisposalInstructionRepositorySql
             SELECT di.*
             FROM
                 DisposalInstruction di
-                LEFT OUTER JOIN DisposalInstructionTargetGroup ditg ON di.Id = ditg.DisposalInstructionId
+                LEFT OUTER JOIN DisposalInstructionTargetGroup ditg ON di.Id = ditg.DisposalInstructionId AND ditg.TargetGroupId = @TargetGroupId
             WHERE
                 (@TargetGroupId IS NULL OR ditg.TargetGroupId = @TargetGroupId)
                 AND di.DisposalInstructionName LIKE @SearchString
