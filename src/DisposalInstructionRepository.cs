@@ -36,9 +36,7 @@ namespace Galrodex.RecyclingGuide.Data
             var di = await GetAsync(id);
             var disposalInstruction = new DisposalInstructionDto(di);
 
-            var disposalInstructionTargetGroups = disposalInstruction.TargetGroups;
-            var targetGroups = await GetTargetGroupsForDisposalInstruction(cn, id);
-            disposalInstructionTargetGroups.AddRange(targetGroups);
+            disposalInstruction.TargetGroups.AddRange(await GetTargetGroupsForDisposalInstruction(cn, id));
 
             return disposalInstruction;
         }

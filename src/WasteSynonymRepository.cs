@@ -64,7 +64,7 @@ namespace Galrodex.RecyclingGuide.Data
                 // Rows are grouped by the synonym id, and every row carries the same synonym
                 // columns, so the first row stands for the synonym.
                 var results = (await cn.QueryAsync(sql, multiMapFunc, new { WasteSynonymId = id })).GroupBy(x => x.Id).Select(g => {
-                    var ws = new WasteSynonymDto((WasteSynonym)g.First());
+                    var ws = new WasteSynonymDto(g.First());
 
                     // A missing link maps to an empty Node with Id 0, which the filter drops;
                     // grouping by node id removes the repeats from the join product.
