@@ -23,13 +23,13 @@ namespace Galrodex.RecyclingGuide.Data
         private readonly IWasteItemSynonymRepository _itemSynonymRepository;
         private readonly IWasteSynonymRepository _synonymRepository;
         private readonly IInternalNoteRepository _internalNoteRepository;
-        public WasteItemRepository(IWasteItemNodeRepository nodeRepository, IWasteItemDisposalInstructionRepository disposalInstructionRepository, IWasteItemTreatmentRepository treatmentRepository, IWasteItemTargetGroupRepository targetGroupRepository, IWasteItemSynonymRepository synonymRepository, IInternalNoteRepository internalNoteRepository, IWasteSynonymRepository wasteSynonymRepository, IOptions<DatabaseSettings> databaseSettings) : base(databaseSettings)
+        public WasteItemRepository(IWasteItemNodeRepository nodeRepository, IWasteItemDisposalInstructionRepository disposalInstructionRepository, IWasteItemTreatmentRepository treatmentRepository, IWasteItemTargetGroupRepository targetGroupRepository, IWasteItemSynonymRepository itemSynonymRepository, IInternalNoteRepository internalNoteRepository, IWasteSynonymRepository wasteSynonymRepository, IOptions<DatabaseSettings> databaseSettings) : base(databaseSettings)
         {
             _nodeRepository = nodeRepository;
             _disposalInstructionRepository = disposalInstructionRepository;
             _treatmentRepository = treatmentRepository;
             _targetGroupRepository = targetGroupRepository;
-            _itemSynonymRepository = synonymRepository;
+            _itemSynonymRepository = itemSynonymRepository;
             _internalNoteRepository = internalNoteRepository;
             _synonymRepository = wasteSynonymRepository;
         }

@@ -7,7 +7,7 @@ namespace Galrodex.RecyclingGuide.Data.Sql
         /// multiply rows per group, synonym, node, treatment, instruction and note, so the caller
         /// must deduplicate by Id.
         /// </summary>
-        public const string GetWasteIitemSql = @"
+        public const string GetWasteItemSql = @"
             SELECT wi.*, n.*, tg.*, ws.*, wt.*, di.*, intn.*
             FROM
                 WasteItem wi
@@ -26,7 +26,7 @@ namespace Galrodex.RecyclingGuide.Data.Sql
                 wi.Id = @WasteItemId
         ";
 
-        public const string GetWasteIitemsSql = @"
+        public const string GetWasteItemsSql = @"
             SELECT wi.*, n.*, tg.*, ws.*, wt.*, di.*, intn.*
             FROM
                 WasteItem wi
