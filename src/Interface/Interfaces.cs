@@ -154,14 +154,15 @@ public interface IWasteDocumentVersionRepository : IBaseRepository<WasteDocument
     Task<WasteDocumentVersionDto?> GetWasteDocumentVersion(int id);
 
     /// <summary>
-    /// userId selects the version that belongs to that user when several share the same state.
+    /// userId is saved as the author of the draft that LastEdit creates when the latest version is
+    /// published.
     /// </summary>
     Task<WasteDocumentVersionDto?> GetDocumentVersionForNode(int nodeId, EntityConstants.WasteDocumentStates state, string userId);
 
     Task<WasteDocumentVersionDto?> GetDocumentVersionForNode(NodeDto node, EntityConstants.WasteDocumentStates state, string userId);
 
     /// <summary>
-    /// Returns null when no draft could be created.
+    /// Throws, and creates nothing, when the draft or its default properties cannot be written.
     /// </summary>
     Task<WasteDocumentVersionDto?> CreateDraftFromNode(NodeDto node, string userId);
 
